@@ -59,7 +59,8 @@ namespace Console_App
 
             while (true)
             {
-                if (serial.NewInBuffer())
+                // Takes every byte waiting before the slower redraw below.
+                while (serial.NewInBuffer())
                 {
                     byte character = serial.ReadFromBuffer();
 

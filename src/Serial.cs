@@ -12,8 +12,8 @@ namespace Console_App
         /// index, the consumer advances the read index, and equal indices mean empty.
         /// </summary>
         static byte[] lineBuffer = new byte[4096];
-        static int lineBuf_writeCount = 0;
-        static int lineBuf_readCount = 0;
+        static volatile int lineBuf_writeCount = 0;
+        static volatile int lineBuf_readCount = 0;
         
         public void PortInit()
         {
@@ -45,6 +45,9 @@ namespace Console_App
         {
             // Returns without reading when PortInit could not open the port.
             if (!Port.IsOpen) return;
+            // Leaves the bytes in the port while the buffer is full, so the writer never laps the
+            // reader; the read index may stand at 4096 for a moment before it wraps.
+            if ((lineBuf_writeCount + 1) % 4096 == lineBuf_readCount % 4096) return;
             if (Port.BytesToRead > 0)
             {
                 byte data = (byte)Port.ReadByte();

@@ -80,9 +80,9 @@ namespace Console_App.Tests
             }
         }
 
-        public void Type(string line)
+        public void Type(string line, string end = "\n")
         {
-            program.StandardInput.Write(line + "\n");
+            program.StandardInput.Write(line + end);
             program.StandardInput.Flush();
         }
 
@@ -103,11 +103,20 @@ namespace Console_App.Tests
 
     public class CaptureTests
     {
-        static string[] Capture(params string[] samples)
+        static string[] Capture(string[] samples, bool typing = false)
         {
             string folder = Directory.CreateTempSubdirectory().FullName;
             using (var run = new Run(folder, samples))
             {
+                if (typing)
+                {
+                    // A line half typed holds the main loop in ReadLine while more bytes than the
+                    // ring buffer holds arrive.
+                    run.WaitFor(() => run.Shows("Port: True"));
+                    run.Type("x", "");
+                    Thread.Sleep(10000);
+                    run.Type("");
+                }
                 run.WaitFor(() => run.Shows("Number of received bytes: " + 2 * samples.Length));
                 Assert.True(run.Shows("Port: True"));
                 run.Type("e");
@@ -126,8 +135,9 @@ namespace Console_App.Tests
         [Fact]
         public void SavesBytesPastTheRingBuffersEndInOrder()
         {
-            string[] samples = Enumerable.Range(0, 2100).Select(i => $"{i % 32};{i / 32 % 2};{i % 1024}").ToArray();
+            string[] samples = Enumerable.Range(0, 3000).Select(i => $"{i % 32};{i / 32 % 2};{i % 1024}").ToArray();
             Assert.Equal(samples, Capture(samples));
+            Assert.Equal(samples, Capture(samples, true));
         }
 
         [Fact]
