@@ -27,9 +27,9 @@ namespace Console_App
 
         static void Main(string[] args)
         {
-            String fileName;
-            long numOfSamples = 0;
-            Boolean processingMSB = false;
+            String input;
+            long numOfBytes = 0;
+            Boolean processingLSB = false;
             ushort data10b = 0;
             Console.WriteLine("App Start"); 
             Serial serial = new Serial();
@@ -66,7 +66,7 @@ namespace Console_App
 
                     // Bytes alternate. The first of a pair becomes the high byte, and the second
                     // is ORed in as the low byte, completing the sample.
-                    if (processingMSB)
+                    if (processingLSB)
                     {
                         data10b |= character;
                         SaveData(file, data10b);
@@ -76,22 +76,22 @@ namespace Console_App
 
                         data10b = (ushort) ((character & 0xFF) << 8);
                     }
-                    // Counts bytes rather than samples, so it is twice the number of saved rows.
-                    numOfSamples++;
-                    processingMSB = !processingMSB;
+                    // Counts each byte, so it is twice the number of saved rows.
+                    numOfBytes++;
+                    processingLSB = !processingLSB;
 
                 }
                
                 // Redraws the status in place from row 4.
                 Console.SetCursorPosition(0, 4);
-                Console.WriteLine("Number of received bytes: {0}", numOfSamples);
+                Console.WriteLine("Number of received bytes: {0}", numOfBytes);
                 Console.Write("\nPress e for end app and save data: ");
                 // KeyAvailable keeps the loop from blocking until a key is pressed; ReadLine then
                 // waits for Enter.
                 if (Console.KeyAvailable)
                 {
-                    fileName = Console.ReadLine();
-                    if (fileName == "e" || fileName == "E")
+                    input = Console.ReadLine();
+                    if (input == "e" || input == "E")
                     {
                         // Flush and Close before Environment.Exit, which also ends the read
                         // thread, so buffered rows reach the file.
