@@ -12,8 +12,8 @@ namespace Console_App
         /// index, the consumer advances the read index, and equal indices mean empty.
         /// </summary>
         static byte[] lineBuffer = new byte[4096];
-        static volatile int lineBuf_writeCount = 0;
-        static volatile int lineBuf_readCount = 0;
+        static volatile int lineBuf_writeIndex = 0;
+        static volatile int lineBuf_readIndex = 0;
         
         public void PortInit()
         {
@@ -47,15 +47,13 @@ namespace Console_App
             if (!Port.IsOpen) return;
             // Leaves the bytes in the port while the buffer is full, so the writer never laps the
             // reader; the read index may stand at 4096 for a moment before it wraps.
-            if ((lineBuf_writeCount + 1) % 4096 == lineBuf_readCount % 4096) return;
+            if ((lineBuf_writeIndex + 1) % 4096 == lineBuf_readIndex % 4096) return;
             if (Port.BytesToRead > 0)
             {
-                byte data = (byte)Port.ReadByte();
-                
-                lineBuffer[lineBuf_writeCount] = data;
-                lineBuf_writeCount++;
+                lineBuffer[lineBuf_writeIndex] = (byte)Port.ReadByte();
+                lineBuf_writeIndex++;
                 // Wraps after index 4095, so the 4097th byte lands at index 0.
-                if (lineBuf_writeCount > 4095) lineBuf_writeCount = 0;
+                if (lineBuf_writeIndex > 4095) lineBuf_writeIndex = 0;
                 
             }
         }
@@ -63,14 +61,14 @@ namespace Console_App
         public bool NewInBuffer()
         {
             // True whenever the read index lags the write index.
-            return !(lineBuf_readCount == lineBuf_writeCount);
+            return !(lineBuf_readIndex == lineBuf_writeIndex);
         }
 
         public byte ReadFromBuffer()
         {
-            byte tmp = lineBuffer[lineBuf_readCount];
-            lineBuf_readCount++;
-            if (lineBuf_readCount > 4095) lineBuf_readCount = 0;
+            byte tmp = lineBuffer[lineBuf_readIndex];
+            lineBuf_readIndex++;
+            if (lineBuf_readIndex > 4095) lineBuf_readIndex = 0;
             return tmp;
         }
     }
